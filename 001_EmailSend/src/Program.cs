@@ -47,14 +47,14 @@ static void Main(String[] args)
                     string param_isbody = text_file.ReadLine(); //True or False
                     string param_isattach = text_file.ReadLine(); //true or False
                     string param_port = text_file.ReadLine(); //25
-                    // Read before login lines; a missing or non-numeric port line throws here and
-                    // lands in the error file.
-                    int port = Convert.ToInt32(param_port);
                     string param_username = text_file.ReadLine(); //user name
                     string param_password = text_file.ReadLine(); //password
                     string param_isssl = text_file.ReadLine(); //true or false
 
                     text_file.Close();
+                    // Converted once the reader is closed; a non-numeric port line throws here and
+                    // lands in the error file.
+                    int port = Convert.ToInt32(param_port);
                     MailMessage mailmsg = new MailMessage();
                     SmtpClient smtpclient = new SmtpClient(param_host);
                     mailmsg.From = new MailAddress(param_from);
