@@ -8,19 +8,17 @@ namespace EmailSend
     static class Program
     {
         [STAThread]
-       
-
-static void Main(String[] args)
+        static void Main(String[] args)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
             string file_name = "";
 
-                    if (args.Length == 1)
-                    {
-                        file_name = args[0];
-                    }
+            if (args.Length == 1)
+            {
+                file_name = args[0];
+            }
 
             // The single argument is a path prefix; '*' stands in for spaces so a prefix with
             // spaces can be passed as one argument. With no argument the prefix is empty and files
@@ -112,11 +110,10 @@ static void Main(String[] args)
             }
             else
             {
-                 Console.Beep(2000, 200);
-                 TextWriter se2 = new StreamWriter(file_error);     
+                Console.Beep(2000, 200);
+                TextWriter se2 = new StreamWriter(file_error);
                 se2.Write("File Not Found");
                 se2.Close();
-             
             }
 
         }
