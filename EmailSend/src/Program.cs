@@ -103,17 +103,17 @@ namespace EmailSend
                     Console.Beep(2000, 200);
                     // StreamWriter overwrites any earlier error file, so only the latest failure
                     // is kept.
-                    TextWriter se = new StreamWriter(file_error);                   
-                    se.Write(e.ToString());
-                    se.Close();
+                    TextWriter error_writer = new StreamWriter(file_error);
+                    error_writer.Write(e.ToString());
+                    error_writer.Close();
                 }
             }
             else
             {
                 Console.Beep(2000, 200);
-                TextWriter se2 = new StreamWriter(file_error);
-                se2.Write("File Not Found");
-                se2.Close();
+                TextWriter error_writer = new StreamWriter(file_error);
+                error_writer.Write("File Not Found");
+                error_writer.Close();
             }
 
         }
