@@ -29,7 +29,7 @@ namespace ControlLibrarys
             {
                 // Text that int.Parse rejects, including empty text, letters or values outside the
                 // Int32 range, is replaced by the fallback text; the parsed number is discarded.
-                int t = int.Parse(textBox1.Text);
+                int.Parse(textBox1.Text);
             }
             catch
             {
